@@ -2,6 +2,20 @@ using System;
 
 namespace Addon
 {
+	// The server's per-client connection entry: only what the addon reads.
+	internal unsafe struct ConnectionInfo_t
+	{
+		public fixed sbyte PlayerName[32];
+		public fixed sbyte XUID[32];
+		public int Ping;
+		public int Rate;
+	}
+
+	// The server's per-client game state: the addon keeps pointers to it but reads nothing yet.
+	internal struct ClientGame
+	{
+	}
+
 	public class Stats_t
 	{
 		private unsafe ClientGame* CG;

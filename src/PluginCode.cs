@@ -149,6 +149,28 @@ namespace Addon
 			LoadAssemblies("plugins", filterfile);
 		}
 
+		internal static void LoadAssemblies(string Folder, string Filter)
+		{
+			// The server also starts without a plugins folder.
+			if (!Directory.Exists(Folder))
+				return;
+			foreach (string file in Directory.GetFiles(Folder, Filter))
+			{
+				try
+				{
+					// Every public non-abstract class derived from CPlugin is created and loaded.
+					foreach (Type type in Assembly.LoadFile(new FileInfo(file).FullName).GetExportedTypes())
+						if (type.IsSubclassOf(typeof(CPlugin)) && !type.IsAbstract)
+							LoadPlugin((CPlugin)Activator.CreateInstance(type));
+				}
+				catch (Exception ex)
+				{
+					// A file that fails is reported and skipped.
+					Module1.Com_Printf(string.Format("Couldn't load {0}: {1}", file, ex.Message));
+				}
+			}
+		}
+
 		public static void Initialize()
 		{
 			// Hooked before any plugin loads so that references raised during loading can already
@@ -248,6 +270,32 @@ namespace Addon
 					plugin.ServerLog(LogType.LogData, exception.ToString());
 				}
 			}
+		}
+
+		public static unsafe ChatType TriggerSay(sbyte* Message, ConnectionInfo_t* Client, int ClientNum)
+		{
+			ServerClient C = new ServerClient();
+			C.SetInformation(Client, ClientNum);
+
+			Exception exception = null;
+			string managedString = new string(Message);
+			foreach (CPlugin plugin in _plugins)
+			{
+				try
+				{
+					// The first answer other than ChatContinue decides and later plugins are not asked.
+					// A plugin that throws counts as ChatContinue.
+					ChatType Chat = plugin.OnSay(managedString, C);
+					if (Chat != ChatType.ChatContinue)
+						return Chat;
+				}
+				catch (Exception ex)
+				{
+					exception = ex;
+					plugin.ServerLog(LogType.LogData, exception.ToString());
+				}
+			}
+			return ChatType.ChatContinue;
 		}
 
 		public static unsafe string TriggerBanCheck(sbyte* XUID)
