@@ -137,4 +137,19 @@ public class ServerTests
 			"set a 1"));
 		Assert.Contains("boom", Log());
 	}
+
+	[Fact]
+	public void SayHidesALineWithChatNone()
+	{
+		Assert.Equal("Bob: hello\n", Run("public class P : CPlugin { public override ChatType OnSay(string Message, ServerClient C) { return Message == \"hidden\" ? ChatType.ChatNone : ChatType.ChatContinue; } }",
+			"connect Bob a 1 1", "say 0 hidden", "say 0 hello"));
+	}
+
+	[Fact]
+	public void FirstDecidedChatAnswerWinsPastAThrowingPlugin()
+	{
+		Assert.Equal("Bob: hi there\n", Run("public class A : CPlugin { public override ChatType OnSay(string Message, ServerClient C) { throw new Exception(\"boom\"); } } public class B : CPlugin { public override ChatType OnSay(string Message, ServerClient C) { return ChatType.ChatGame; } } public class D : CPlugin { public override ChatType OnSay(string Message, ServerClient C) { ServerLog(LogType.LogConsole, \"asked\"); return ChatType.ChatNone; } }",
+			"connect Bob a 1 1", "say 0 hi there"));
+		Assert.Contains("boom", Log());
+	}
 }

@@ -67,6 +67,7 @@ namespace Addon
 		static bool Execute(string Line)
 		{
 			string[] Words = Line.Split(' ');
+			int Slot;
 			string Rest = Words.Length > 2 ? Line.Substring(Words[0].Length + Words[1].Length + 2) : "";
 			switch (Words[0])
 			{
@@ -101,8 +102,15 @@ namespace Addon
 					}
 				break;
 			case "spawn":
-				int Slot = int.Parse(Words[1]);
+				Slot = int.Parse(Words[1]);
 				PluginCode.TriggerSpawned(&Clients[Slot], Slot);
+				break;
+			case "say":
+				Slot = int.Parse(Words[1]);
+				IntPtr Message = Marshal.StringToHGlobalAnsi(Rest);
+				if (PluginCode.TriggerSay((sbyte*)Message, &Clients[Slot], Slot) != ChatType.ChatNone)
+					Console.WriteLine(new string(Clients[Slot].PlayerName) + ": " + Rest);
+				Marshal.FreeHGlobal(Message);
 				break;
 			case "quit":
 				return false;
