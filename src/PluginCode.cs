@@ -235,7 +235,6 @@ namespace Addon
 			ServerClient C = new ServerClient();
 			C.SetInformation(Client, ClientNum);
 
-			Exception exception = null;
 			foreach (CPlugin plugin in _plugins)
 			{
 				try
@@ -246,8 +245,7 @@ namespace Addon
 				{
 					// A failing plugin is logged through its own ServerLog and the remaining
 					// plugins still run.
-					exception = ex;
-					plugin.ServerLog(LogType.LogData, exception.ToString());
+					plugin.ServerLog(LogType.LogData, ex.ToString());
 				}
 			}
 		}
@@ -257,7 +255,6 @@ namespace Addon
 			ServerClient C = new ServerClient();
 			C.SetInformation(Client, ClientNum);
 
-			Exception exception = null;
 			foreach (CPlugin plugin in _plugins)
 			{
 				try
@@ -266,8 +263,7 @@ namespace Addon
 				}
 				catch (Exception ex)
 				{
-					exception = ex;
-					plugin.ServerLog(LogType.LogData, exception.ToString());
+					plugin.ServerLog(LogType.LogData, ex.ToString());
 				}
 			}
 		}
@@ -277,7 +273,6 @@ namespace Addon
 			ServerClient C = new ServerClient();
 			C.SetInformation(Client, ClientNum);
 
-			Exception exception = null;
 			string managedString = new string(Message);
 			foreach (CPlugin plugin in _plugins)
 			{
@@ -291,8 +286,7 @@ namespace Addon
 				}
 				catch (Exception ex)
 				{
-					exception = ex;
-					plugin.ServerLog(LogType.LogData, exception.ToString());
+					plugin.ServerLog(LogType.LogData, ex.ToString());
 				}
 			}
 			return ChatType.ChatContinue;
@@ -301,7 +295,6 @@ namespace Addon
 		public static unsafe string TriggerBanCheck(sbyte* XUID)
 		{
 			string Ban = null;
-			Exception exception = null;
 			string managedString = new string(XUID);
 			foreach (CPlugin plugin in _plugins)
 			{
@@ -315,8 +308,7 @@ namespace Addon
 				}
 				catch (Exception ex)
 				{
-					exception = ex;
-					plugin.ServerLog(LogType.LogData, exception.ToString());
+					plugin.ServerLog(LogType.LogData, ex.ToString());
 				}
 			}
 			return null;
@@ -324,7 +316,6 @@ namespace Addon
 
 		public static void TriggerServerFrame()
 		{
-			Exception exception = null;
 			foreach (CPlugin plugin in _plugins)
 			{
 				try
@@ -333,15 +324,13 @@ namespace Addon
 				}
 				catch (Exception ex)
 				{
-					exception = ex;
-					plugin.ServerLog(LogType.LogData, exception.ToString());
+					plugin.ServerLog(LogType.LogData, ex.ToString());
 				}
 			}
 		}
 
 		public static void TriggerServerLoad()
 		{
-			Exception exception = null;
 			foreach (CPlugin plugin in _plugins)
 			{
 				try
@@ -350,15 +339,13 @@ namespace Addon
 				}
 				catch (Exception ex)
 				{
-					exception = ex;
-					plugin.ServerLog(LogType.LogData, exception.ToString());
+					plugin.ServerLog(LogType.LogData, ex.ToString());
 				}
 			}
 		}
 
 		public static void TriggerMapChange()
 		{
-			Exception exception = null;
 			foreach (CPlugin plugin in _plugins)
 			{
 				try
@@ -367,15 +354,13 @@ namespace Addon
 				}
 				catch (Exception ex)
 				{
-					exception = ex;
-					plugin.ServerLog(LogType.LogData, exception.ToString());
+					plugin.ServerLog(LogType.LogData, ex.ToString());
 				}
 			}
 		}
 
 		public static void TriggerFastRestart()
 		{
-			Exception exception = null;
 			foreach (CPlugin plugin in _plugins)
 			{
 				try
@@ -384,8 +369,7 @@ namespace Addon
 				}
 				catch (Exception ex)
 				{
-					exception = ex;
-					plugin.ServerLog(LogType.LogData, exception.ToString());
+					plugin.ServerLog(LogType.LogData, ex.ToString());
 				}
 			}
 		}
