@@ -145,8 +145,7 @@ namespace Addon
 		private static List<CPlugin> _plugins;
 		internal static void LoadPlugins()
 		{
-			string filterfile = "*.dll"; //Only load compiled .dll files
-			LoadAssemblies("plugins", filterfile);
+			LoadAssemblies("plugins", "*.dll"); //Only load compiled .dll files
 		}
 
 		internal static void LoadAssemblies(string Folder, string Filter)
@@ -208,7 +207,7 @@ namespace Addon
 				try
 				{
 					string repfile = new FileInfo(file).FullName;
-					AssemblyName name = new AssemblyName(AssemblyName.GetAssemblyName(repfile).FullName);
+					AssemblyName name = AssemblyName.GetAssemblyName(repfile);
 					if (name.FullName == args.Name) 
 						return Assembly.LoadFile(repfile); //If the name of the dll file is equal to the resolve name, load from the full file and return the assembly
 				}
