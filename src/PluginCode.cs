@@ -206,10 +206,10 @@ namespace Addon
 				string file = files[i];
 				try
 				{
-					string repfile = new FileInfo(file).FullName;
-					AssemblyName name = AssemblyName.GetAssemblyName(repfile);
+					string fullPath = new FileInfo(file).FullName;
+					AssemblyName name = AssemblyName.GetAssemblyName(fullPath);
 					if (name.FullName == args.Name) 
-						return Assembly.LoadFile(repfile); //If the name of the dll file is equal to the resolve name, load from the full file and return the assembly
+						return Assembly.LoadFile(fullPath); //If the name of the dll file is equal to the resolve name, load from the full file and return the assembly
 				}
 				catch (Exception)
 				{
